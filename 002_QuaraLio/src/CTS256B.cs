@@ -1,3 +1,5 @@
+using RFIDWrapper;
+
 namespace QuaraLio
 {
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using RFIDWrapper;
 
 namespace QuaraLio
 {

@@ -264,6 +264,7 @@ namespace QuaraLio
 					m_cmbCommandlist.Items.Add("Read");
 					m_cmbCommandlist.Items.Add("Write");
 					m_cmbCommandlist.Items.Add("Erase");
+					ShowMsg("ASK CTS256B Command");
 					break;
 				default :
 					ShowMsg("Command Select... \r\n");
@@ -315,7 +316,7 @@ namespace QuaraLio
 			// 
 			this.m_btnOpen.Location = new System.Drawing.Point(4, 4);
 			this.m_btnOpen.Name = "m_btnOpen";
-			this.m_btnOpen.Size = new System.Drawing.Size(72, 20);
+			this.m_btnOpen.Size = new System.Drawing.Size(72, 22);
 			this.m_btnOpen.TabIndex = 0;
 			this.m_btnOpen.Text = "Open";
 			this.m_btnOpen.Click += new System.EventHandler(this.m_btnOpen_Click);
@@ -324,7 +325,7 @@ namespace QuaraLio
 			// 
 			this.m_btnClose.Location = new System.Drawing.Point(82, 4);
 			this.m_btnClose.Name = "m_btnClose";
-			this.m_btnClose.Size = new System.Drawing.Size(72, 20);
+			this.m_btnClose.Size = new System.Drawing.Size(72, 22);
 			this.m_btnClose.TabIndex = 0;
 			this.m_btnClose.Text = "Close";
 			this.m_btnClose.Click += new System.EventHandler(this.m_btnClose_Click);
@@ -333,7 +334,7 @@ namespace QuaraLio
 			// 
 			this.m_btnExit.Location = new System.Drawing.Point(160, 4);
 			this.m_btnExit.Name = "m_btnExit";
-			this.m_btnExit.Size = new System.Drawing.Size(72, 20);
+			this.m_btnExit.Size = new System.Drawing.Size(72, 22);
 			this.m_btnExit.TabIndex = 0;
 			this.m_btnExit.Text = "Exit";
 			this.m_btnExit.Click += new System.EventHandler(this.m_btnExit_Click);
