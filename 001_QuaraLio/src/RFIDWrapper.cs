@@ -121,10 +121,10 @@ namespace QuaraLio
         static private extern void BBRFReader_GetReaderConfigA(ref ReaderSettings tSet);
 
         /// <summary>
-        /// Declared to return StringBuilder, but the wrapper never reads that value.
+        /// Declared to return IntPtr, but the wrapper never reads that value.
         /// </summary>
         [DllImport("bbappapi.dll", EntryPoint = "BBRFReader_GetReaderType")]
-        static private extern StringBuilder BBRFReader_GetReaderType(byte[] szDeviceVersion);
+        static private extern IntPtr BBRFReader_GetReaderType(byte[] szDeviceVersion);
 
         [DllImport("bbappapi.dll", EntryPoint = "BBRFReader_GetDebugOutputState")]
         static private extern SByte BBRFReader_GetDebugOutputState();
@@ -133,7 +133,7 @@ namespace QuaraLio
         static private extern void BBRFReader_SetDebugOutputState(byte byActive);
 
         [DllImport("bbappapi.dll", EntryPoint = "BBRFReader_GetDebugOutput")]
-        static private extern StringBuilder BBRFReader_GetDebugOutput(byte[] abyBuffer);
+        static private extern IntPtr BBRFReader_GetDebugOutput(byte[] abyBuffer);
 
         [DllImport("bbappapi.dll", EntryPoint = "BBRFReader_SendCommand")]
         static private extern uint BBRFReader_SendCommand(byte[] szReaderCmd, byte[] abyData);
@@ -160,10 +160,10 @@ namespace QuaraLio
         static private extern void BBRFReader_SetDESFireSAMTimeout(byte byTimeout);
 
         [DllImport("bbappapi.dll", EntryPoint = "BBRFReader_DESEncrypt")]
-        static private extern StringBuilder BBRFReader_DESEncrypt(byte byOptions, byte[] abyKey, byte[] abyData, int nLength, byte[] abyBuffer);
+        static private extern IntPtr BBRFReader_DESEncrypt(byte byOptions, byte[] abyKey, byte[] abyData, int nLength, byte[] abyBuffer);
 
         [DllImport("bbappapi.dll", EntryPoint = "BBRFReader_DESDecrypt")]
-        static private extern StringBuilder BBRFReader_DESDecrypt(byte byOptions, byte[] abyKey, byte[] abyData, int nLength, byte[] abyBuffer);
+        static private extern IntPtr BBRFReader_DESDecrypt(byte byOptions, byte[] abyKey, byte[] abyData, int nLength, byte[] abyBuffer);
 
         [DllImport("bbappapi.dll", EntryPoint = "BBRFReader_ResetReader")]
         static private extern uint BBRFReader_ResetReader();
@@ -352,7 +352,7 @@ namespace QuaraLio
         }
 
         /// <summary>
-        /// The returned StringBuilder is dropped, so the result is read only from abyBuffer.
+        /// The returned pointer is dropped, so the result is read only from abyBuffer.
         /// nLength tells the native side how many bytes of abyData to process. abyBuffer must be at
         /// least that large.
         /// </summary>
