@@ -108,7 +108,11 @@ namespace QuaraLio
 					txt += "success\r\n";
 				}
 				else
+				{
+					// A port that opened is closed again when the reader does not open.
+					m_pRFReader.CloseComm();
 					txt += "fail\r\n";
+				}
 
 				m_tbxBoard.Text = txt;
 			}
@@ -265,6 +269,7 @@ namespace QuaraLio
 					m_cmbCommandlist.Items.Add("Write");
 					m_cmbCommandlist.Items.Add("Erase");
 					ShowMsg("ASK CTS256B Command");
+					m_byTagType = 98;
 					break;
 				default :
 					ShowMsg("Command Select... \r\n");
