@@ -1,7 +1,7 @@
 /*
  * Stand-in for the handheld's RFID reader device and its native library bbappapi.dll, which
  * these machines do not have. It exports every BBRFReader_* entry point that
- * 001_QuaraLio/src/RFIDWrapper.cs declares and simulates one tag of each family in the field:
+ * QuaraLio/RFIDWrapper.cs declares and simulates one tag of each family in the field:
  * an ISO 14443 A tag with a 7-byte UID, an ISO 14443 B tag, an ISO 15693 tag and the CTS512B and
  * CTS256B memory tags. Tag memory starts at zero when the library loads and keeps what is
  * written. No DESFire or Calypso card and no SAM is there.
