@@ -45,17 +45,17 @@ namespace QuaraLio
         /// </summary>
         /// <param name="abyBuf">Destination buffer for the copy.</param>
         /// <param name="nData">Source data to be copied.</param>
-        /// <param name="nIndexint">Index for destination buffer.</param>
+        /// <param name="nIndex">Index for destination buffer.</param>
         /// <param name="nCopySize">Data size to be copied.</param>
-        private void CopyToBytes(byte[] abyBuf, int nData, int nIndexint, int nCopySize)
+        private void CopyToBytes(byte[] abyBuf, int nData, int nIndex, int nCopySize)
         {
             // BitConverter uses the machine's byte order. On a little-endian host, 25 gives 19 00
             // 00 00.
-            byte[] by0 = BitConverter.GetBytes(nData);
-            // If nCopySize is more than 4, or the destination is too short from nIndexint,
+            byte[] abyData = BitConverter.GetBytes(nData);
+            // If nCopySize is more than 4, or the destination is too short from nIndex,
             // Array.Copy throws. A size below 4 keeps only the first bytes of the host-order
             // array.
-            Array.Copy(by0, 0, abyBuf, nIndexint, nCopySize);
+            Array.Copy(abyData, 0, abyBuf, nIndex, nCopySize);
 
         }
 

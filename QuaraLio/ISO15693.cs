@@ -100,7 +100,7 @@ namespace QuaraLio
                     if (ChangeDataCodingMode(0) == true &&
                         InventoryRequest(1, 1, 0, 0, null) == true &&
                         CopyBuf(m_abyResBuf, 4, m_abyUID, 0, 8) == true &&
-                        GetSystemInfoReqeust(0, m_abyUID) == true)
+                        GetSystemInfoRequest(0, m_abyUID) == true)
                     {
                         bResult = true;
                     }
@@ -396,7 +396,7 @@ namespace QuaraLio
             return bResult;
         }
 
-        public bool GetSystemInfoReqeust(byte byMode, byte[] abyUID)
+        public bool GetSystemInfoRequest(byte byMode, byte[] abyUID)
         {
             bool bResult = false;
 

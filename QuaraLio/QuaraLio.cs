@@ -187,8 +187,8 @@ namespace QuaraLio
 					ISO15693.CommandFlow(dwCommandList);
 					break;
 				case 4:
-					Ultralight Ultralgiht = new Ultralight(ref m_pRFReader);
-					Ultralgiht.UltralightCommandFlow(dwCommandList);
+					Ultralight Ultralight = new Ultralight(ref m_pRFReader);
+					Ultralight.UltralightCommandFlow(dwCommandList);
 					break;
 				case 5:
 					Classic Classic = new Classic(ref m_pRFReader);

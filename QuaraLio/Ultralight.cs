@@ -24,10 +24,10 @@ namespace QuaraLio
             abyWriteDataD = new byte[4] { 0x0D, 0x0E, 0x0F, 0x10 };
         }
 
-        private void CopyToBytes(byte[] abyBuf, int nData, int nIndexint, int nCopySize)
+        private void CopyToBytes(byte[] abyBuf, int nData, int nIndex, int nCopySize)
         {
             byte[] abyData = BitConverter.GetBytes(nData);
-            Array.Copy(abyData, 0, abyBuf, nIndexint, nCopySize);
+            Array.Copy(abyData, 0, abyBuf, nIndex, nCopySize);
         }
 
         public bool DetectCard()
@@ -35,7 +35,7 @@ namespace QuaraLio
             bool bResult = false;
 
             byte[] abyUID;
-            byte byTmpBCC;
+            byte byUidSize;
             byte bySAK;
 
             // 12 bytes hold up to three cascade levels of 4 bytes each.
@@ -43,7 +43,7 @@ namespace QuaraLio
             abyUID = abyTmpUID;
 
             // Reset so that a failure at the first cascade level leaves SAK at 0 and skips RATS.
-            byTmpBCC = 0;
+            byUidSize = 0;
             bySAK = 0;
 
             // REQA
@@ -53,8 +53,8 @@ namespace QuaraLio
             for (int i = 0; i < 3; i++)
             {
                 // AC/SC
-                if (Anticollision((byte)(i + 1), ref byTmpBCC, abyUID) == false ||
-                    SelectGetSAK((byte)(i + 1), byTmpBCC, abyUID, ref bySAK) == false)
+                if (Anticollision((byte)(i + 1), ref byUidSize, abyUID) == false ||
+                    SelectGetSAK((byte)(i + 1), byUidSize, abyUID, ref bySAK) == false)
                 {
                     bResult = false;
                     break;
