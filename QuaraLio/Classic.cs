@@ -23,8 +23,7 @@ namespace QuaraLio
         {
             // Sixteen bytes, which matches the length that WriteBlock is given in flow 1. A
             // shorter array would make that copy fail.
-            byte[] temp = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
-            abyWriteData = temp;
+            abyWriteData = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
             // WriteValueBlock copies these four bytes unchanged and in this order. The integer
             // amounts in DecreaseVBlock and IncreaseVBlock are converted by CopyToBytes instead.
             abyWriteValue = new byte[] {
@@ -74,13 +73,11 @@ namespace QuaraLio
         public bool DetectCard(){
             // Stays false unless a cascade level ends with the SAK bit 0x04 cleared.
             bool bRet = false;
+            // The same UID buffer is passed to every cascade level.
             byte[] abyUid = new byte[12];
-            byte[] pbyUid;
             byte byUidSize, bySAK;
             int nloop;
 	
-            // The same UID buffer is passed to every cascade level.
-            pbyUid = abyUid;
             byUidSize = 0;    //uid size
             bySAK = 0;  //select acknowledge
 
@@ -92,8 +89,8 @@ namespace QuaraLio
             for(nloop = 0;nloop < 3;nloop ++){
                 // Because of short-circuit evaluation, SelectGetSAK runs only after Anticollision
                 // succeeds at the same level.
-                if(!Anticollision((byte)(nloop + 1), ref byUidSize, pbyUid) || //anticollision cascade level 1~3
-                   !SelectGetSAK((byte)(nloop + 1), byUidSize, pbyUid, ref bySAK)) //anticollision cascade level 1~3
+                if(!Anticollision((byte)(nloop + 1), ref byUidSize, abyUid) || //anticollision cascade level 1~3
+                   !SelectGetSAK((byte)(nloop + 1), byUidSize, abyUid, ref bySAK)) //anticollision cascade level 1~3
                 { 
                     bRet = false;
                     break;
@@ -443,7 +440,7 @@ namespace QuaraLio
 
             // Same layout as DecreaseVBlock; only the command name differs.
             m_abyCmdBuf[0] = 5;
-            m_abyCmdBuf[1] = (byte)byABL;
+            m_abyCmdBuf[1] = byABL;
             CopyToBytes(m_abyCmdBuf, nValue, 2, 4);
 	
 		
@@ -531,7 +528,7 @@ namespace QuaraLio
             // Five bytes follow: the block byte and the first four bytes of abyValue, unconverted.
             // abyValue must hold at least four bytes.
             m_abyCmdBuf[0] = 5;
-            m_abyCmdBuf[1] = (byte)byABL;
+            m_abyCmdBuf[1] = byABL;
             CopyBuf(abyValue, 0, m_abyCmdBuf, 2, 4);
 	
             if (m_RFReader.SendCommand("write vblock", m_abyCmdBuf) && m_RFReader.GetData(m_abyResBuf))

@@ -121,7 +121,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;

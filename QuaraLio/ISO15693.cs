@@ -185,7 +185,7 @@ namespace QuaraLio
 
             // Printed whether or not the request succeeded. After a failure this can be an earlier
             // request's reply.
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -216,7 +216,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -240,7 +240,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -269,7 +269,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -281,7 +281,6 @@ namespace QuaraLio
 
             m_strMsg = "Select request : ";
 
-            m_abyCmdBuf[0] = 0x01;
             // Count 8: only the UID, at offset 1.
             m_abyCmdBuf[0] = 0x08;
             CopyBuf(abyUID, 0, m_abyCmdBuf, 1, 8);
@@ -294,7 +293,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -325,7 +324,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -359,7 +358,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -390,7 +389,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -419,7 +418,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -451,7 +450,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -486,7 +485,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -518,7 +517,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -548,7 +547,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -580,7 +579,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -609,7 +608,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -641,7 +640,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;

@@ -34,13 +34,11 @@ namespace QuaraLio
         {
             bool bResult = false;
 
-            byte[] abyUID;
             byte byUidSize;
             byte bySAK;
 
             // 12 bytes hold up to three cascade levels of 4 bytes each.
-            byte[] abyTmpUID = new byte[12];
-            abyUID = abyTmpUID;
+            byte[] abyUID = new byte[12];
 
             // Reset so that a failure at the first cascade level leaves SAK at 0 and skips RATS.
             byUidSize = 0;
@@ -146,7 +144,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
@@ -172,7 +170,7 @@ namespace QuaraLio
                 }
             }
 
-            m_strMsg += BufToString(m_abyResBuf, (int)(m_abyResBuf[0] + 1));
+            m_strMsg += BufToString(m_abyResBuf, m_abyResBuf[0] + 1);
             m_RFReader.Lcdchs(m_strMsg);
 
             return bResult;
